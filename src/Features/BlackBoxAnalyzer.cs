@@ -36,7 +36,7 @@ namespace SimpleBlackBox.Features
             }
         }
 
-        internal static void Report(string trigger)
+        internal static void Report(string trigger = null)
         {
             List<string> lines = Analyze(trigger);
             string path = BlackBoxRecorder.WriteIncidentFile(string.Join("\r\n", lines));
