@@ -340,10 +340,11 @@ namespace SimpleBlackBox
                         else if (topic == "blackbox" || topic == "bb" || topic == "simpleblackbox" || topic == "recall")
                         {
                             ChatUtil.Send("Cruiser flight recorder: telemetry at 10 Hz + every collision/damage/stress event.");
-                            ChatUtil.Send("/bb = status · /bb report = analyze now · /bb jumps = jump stats + best turbo timing · /bb feedback on|off · /bb on|off");
+                            ChatUtil.Send("/bb = status · /bb report = analyze now · /bb jumps = jump stats + best turbo timing · /bb wheels · /bb feedback on|off · /bb auto on|off · /bb on|off");
                             ChatUtil.Send("Test shields (session-only, report every hit prevented): /bb invuln on|off (cruiser) · /bb god [name] on|off (you)");
-                            ChatUtil.Send("Seeds (host): /bb seed <number|off> forces the next landing · /bb seed scan <moon> <interior> [count] [from n]");
+                            ChatUtil.Send("Seeds (host): /bb seed <number|off> forces the next landing · /bb seed scan <moon> <interior> [count] [from n] · /bb seed dump");
                             ChatUtil.Send("Moons: /bb moon lists them · /bb moon <name> [seed] routes there for free (no terminal cost).");
+                            ChatUtil.Send("HUD and keys: /bb hp on|off shows your HP · /bb keyspy logs every key action for 15s.");
                             ChatUtil.Send("Recall (host): /log <me|cruiser> pos <name> · /move <me|cruiser> pos <name> · /log list · /delete pos <name>");
                             ChatUtil.Send("Auto post-mortem on explosion/occupant death. Files: BepInEx/config/SimpleBlackBox/ (incidents + jumps.csv)");
                         }

@@ -174,7 +174,7 @@ namespace UnityEngine
         internal sealed class Routine
         {
             internal IEnumerator Body;
-            internal float DueAt;
+            internal double DueAt;
             internal int DueFrame;
         }
 
@@ -251,7 +251,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float realtimeSinceStartup { get; internal set; }
+        public static float realtimeSinceStartup => (float)Engine.Now;
         public static float unscaledDeltaTime { get; internal set; }
     }
 
@@ -374,6 +374,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Scene = new List<GameObject>();
         private static int _frame;
+        internal static double Now;
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
         internal static IEnumerable<T> LiveComponents<T>() =>
@@ -398,14 +399,14 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             Time.unscaledDeltaTime = dt;
-            Time.realtimeSinceStartup += dt;
+            Now += dt;
             _frame++;
             var behaviours = LiveComponents<MonoBehaviour>().Where(b => b.gameObject.activeSelf).ToList();
             foreach (var b in behaviours)
                 if (!b.Destroyed) Send(b, "Update");
             foreach (var b in behaviours)
                 foreach (var r in b.Routines.ToList())
-                    if (!b.Destroyed && Time.realtimeSinceStartup >= r.DueAt && _frame >= r.DueFrame && !Resume(r)) b.Routines.Remove(r);
+                    if (!b.Destroyed && Now >= r.DueAt && _frame >= r.DueFrame && !Resume(r)) b.Routines.Remove(r);
         }
 
         /// <summary>Runs the routine to its next yield and sets when it is due again; false when it ended.</summary>
@@ -420,7 +421,7 @@ namespace UnityEngine
                 Console.WriteLine($"[engine] coroutine: {ex}");
                 return false;
             }
-            r.DueAt = Time.realtimeSinceStartup + r.Body.Current switch
+            r.DueAt = Now + r.Body.Current switch
             {
                 WaitForSeconds w => w.Seconds,
                 WaitForSecondsRealtime w => w.Seconds,
