@@ -13,11 +13,11 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum CauseOfDeath { Unknown, Gravity, Blast, Crushing, Drowning, Inertia }
+public enum CauseOfDeath { Unknown, Gravity, Blast, Crushing, Inertia }
 
-public enum CarGearShift { Park = 1, Reverse, Drive }
+public enum CarGearShift { Park = 1, Drive = 3 }
 
-public enum LevelWeatherType { None, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None, Rainy }
 
 public class HUDManager : MonoBehaviour
 {

@@ -10,12 +10,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced }
 
     public class NetworkManager : MonoBehaviour
     {
@@ -87,7 +87,7 @@ namespace Unity.Netcode
             _writer = new BinaryWriter(Bytes);
         }
 
-        public void WriteValueSafe(string s, bool oneByteChars = false) => _writer.Write(s);
+        public void WriteValueSafe(string s) => _writer.Write(s);
         public void WriteValueSafe(bool value) => _writer.Write(value);
 
         public void WriteValueSafe(ulong[] values)
@@ -105,7 +105,7 @@ namespace Unity.Netcode
 
         internal FastBufferReader(byte[] bytes) => _reader = new BinaryReader(new MemoryStream(bytes));
 
-        public void ReadValueSafe(out string s, bool oneByteChars = false) => s = _reader.ReadString();
+        public void ReadValueSafe(out string s) => s = _reader.ReadString();
         public void ReadValueSafe(out bool value) => value = _reader.ReadBoolean();
 
         public void ReadValueSafe(out ulong[] values)

@@ -223,9 +223,9 @@ namespace UnityEngine
 
     public sealed class WaitForFixedUpdate { }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct RaycastHit
     {
@@ -352,7 +352,7 @@ namespace UnityEngine
         }
     }
 
-    public enum WeightedMode { None, In, Out, Both }
+    public enum WeightedMode { None }
 
     public struct Keyframe
     {

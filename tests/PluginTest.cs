@@ -85,14 +85,18 @@ public abstract class PluginTest : IDisposable
 
     /// <summary>The driven cruiser leaves the ground at launchVelocity, flies airtime seconds
     /// 3.2 m up, and lands on its wheels.</summary>
-    protected string Jump(float airtime, Vector3 launchVelocity)
+    protected string Jump(float airtime, Vector3 launchVelocity, Action inFlight = null)
     {
         var v = World.Cruiser;
         var wheels = new[] { v.FrontLeftWheel, v.FrontRightWheel, v.BackLeftWheel, v.BackRightWheel };
         v.mainRigidbody.velocity = launchVelocity;
         foreach (var w in wheels) w.isGrounded = false;
         v.transform.position += new Vector3(0f, 3.2f, 0f);
-        var flight = Play(airtime, () => v.transform.position += new Vector3(launchVelocity.x / 60f, 0f, 0f));
+        var flight = Play(airtime, () =>
+        {
+            v.transform.position += new Vector3(launchVelocity.x / 60f, 0f, 0f);
+            inFlight?.Invoke();
+        });
         v.transform.position = new Vector3(v.transform.position.x, 0.8f, 0f);
         foreach (var w in wheels) w.isGrounded = true;
         return flight + Play(0.1f);
