@@ -215,9 +215,8 @@ public class VehicleController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyCar() => carDestroyed = true;
 
-    /// <summary>The host's game destroys the car on every machine.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DestroyCarServerRpc() => DestroyCar();
+    public void DestroyCarServerRpc() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShiftToGearServerRpc(int setGear, int playerId) { }
