@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
-using GameNetcodeStuff;
 using HarmonyLib;
 using SimpleBlackBox;
 using UnityEngine;

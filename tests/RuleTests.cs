@@ -2,7 +2,6 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using GameNetcodeStuff;
 using SimpleBlackBox;
 using SimpleBlackBox.Core;
 using SimpleBlackBox.Features;
