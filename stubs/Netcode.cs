@@ -39,9 +39,9 @@ namespace Unity.Netcode
 
     public class NetworkObject : MonoBehaviour
     {
-        public ulong OwnerClientId { get; private set; }
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
+        private ulong _owner;
+        public bool IsOwnedByServer => _owner == NetworkManager.ServerClientId;
+        public void ChangeOwnership(ulong newOwnerClientId) => _owner = newOwnerClientId;
     }
 
     public class CustomMessagingManager
