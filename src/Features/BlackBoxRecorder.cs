@@ -188,9 +188,9 @@ internal static class BlackBoxRecorder
             {
                 AddEvent($"DRIVER OUT: {_lastDriver.playerUsername}");
                 // Only one recent occupant is held; if driver and passenger both leave, the later
-                // check wins and the earlier exit is no longer watched.
-                _recentOccupant = _lastDriver;
-                _lastOccupantExitT = s.T;
+                // check wins and the earlier exit is no longer watched. A death already seen in the
+                // seat was reported then, so that occupant is not watched again.
+                if (!_prevDriverDead) { _recentOccupant = _lastDriver; _lastOccupantExitT = s.T; }
             }
             // Seeds the dead flag from whoever just sat down, so someone already dead when seated
             // does not raise a DEATH edge.
@@ -203,8 +203,7 @@ internal static class BlackBoxRecorder
             else if (_lastPassenger != null)
             {
                 AddEvent($"PASSENGER OUT: {_lastPassenger.playerUsername}");
-                _recentOccupant = _lastPassenger;
-                _lastOccupantExitT = s.T;
+                if (!_prevPassengerDead) { _recentOccupant = _lastPassenger; _lastOccupantExitT = s.T; }
             }
             _prevPassengerDead = v.currentPassenger != null && v.currentPassenger.isPlayerDead;
             _lastPassenger = v.currentPassenger;
