@@ -261,11 +261,12 @@ namespace SimpleBlackBox.Features
                     if (isNew)
                         sw.WriteLine("datetime,moon,type,driver,launchX,launchY,launchZ,launchSpeed,launchVelY,gear,turboOffsetS,airtimeS,distanceM,heightGainM,landSpeed,landVelY,landUpDot,upright,hpLost,destroyed");
                     // InvariantCulture keeps the decimal point a '.', because a comma decimal
-                    // would split fields in the CSV. An empty turbo column means no press was
-                    // found in the window.
+                    // would split fields in the CSV; for the same reason a comma in the driver's
+                    // name becomes a space. An empty turbo column means no press was found in the
+                    // window.
                     sw.WriteLine(string.Format(CultureInfo.InvariantCulture,
                         "{0:yyyy-MM-dd HH:mm:ss},{1},{2},{3},{4:0.#},{5:0.#},{6:0.#},{7:0.##},{8:0.##},{9},{10},{11:0.###},{12:0.##},{13:0.##},{14:0.##},{15:0.##},{16:0.###},{17},{18},{19}",
-                        DateTime.Now, moon, type, _driver,
+                        DateTime.Now, moon, type, _driver?.Replace(',', ' '),
                         _launchPos.x, _launchPos.y, _launchPos.z, _launchSpeed, _launchVelY, _launchGear,
                         turboOffset.HasValue ? turboOffset.Value.ToString("0.###", CultureInfo.InvariantCulture) : "", airtime, distance, heightGain,
                         landVel.magnitude, landVel.y, upDot, upright ? 1 : 0, hpLost, destroyed ? 1 : 0));
