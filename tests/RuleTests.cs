@@ -146,9 +146,14 @@ public class RuleTests : PluginTest
             Assert.Contains("Tournament mode: mod commands are off until the run ends.", Chat("/bb"));
             Assert.Equal("", Term("bb"));
             World.Cruiser.DealDamageServerRpc(5, 0);
+            World.Cruiser.DealPermanentDamage(2, Vector3.zero);
+            World.Cruiser.DestroyCar();
             World.Local.DamagePlayer(10);
-            Assert.Equal(25, World.Cruiser.carHP);
+            Assert.Equal(23, World.Cruiser.carHP);
             Assert.Equal(90, World.Local.health);
+            var said = Said();
+            foreach (var e in new[] { "DAMAGE -5 HP", "PERMANENT DAMAGE -2", "DESTROYED" })
+                Assert.Contains("[BlackBox] " + e, said);
         }
         finally { Tournament(false); }
         Assert.Contains("Recorder: OFF", Chat("/bb"));

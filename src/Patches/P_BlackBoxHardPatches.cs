@@ -61,8 +61,9 @@ namespace SimpleBlackBox.Patches
             try
             {
                 // While the test shield makes the cruiser invulnerable, damage, stress and
-                // destruction are not recorded, so test runs leave no false incidents.
-                if (TestShield.CruiserInvuln) return;
+                // destruction are not recorded, so test runs leave no false incidents. In
+                // tournament mode the shield is off and they are recorded.
+                if (TestShield.CruiserInvuln && !TournamentGate.Active) return;
                 NetworkManager network = NetworkManager.Singleton;
                 if (network == null || !network.IsServer) return;
                 BlackBoxRecorder.AddEvent($"DAMAGE -{amount} HP (reported by client {sentByClient})");
@@ -84,7 +85,7 @@ namespace SimpleBlackBox.Patches
             {
                 // Not gated on the server, so every peer that runs DealPermanentDamage records its
                 // own event.
-                if (TestShield.CruiserInvuln) return;
+                if (TestShield.CruiserInvuln && !TournamentGate.Active) return;
                 BlackBoxRecorder.AddEvent(string.Format("PERMANENT DAMAGE -{0} at ({1:0.#},{2:0.#},{3:0.#})", damageAmount, damagePosition.x, damagePosition.y, damagePosition.z));
             }
             catch (Exception ex)
@@ -102,7 +103,7 @@ namespace SimpleBlackBox.Patches
         {
             try
             {
-                if (TestShield.CruiserInvuln) return;
+                if (TestShield.CruiserInvuln && !TournamentGate.Active) return;
                 // Increases of 0.01 or less are dropped so small per-frame stress updates do not
                 // flood the event history.
                 if (carStressIncrease > 0.01f)
@@ -142,7 +143,7 @@ namespace SimpleBlackBox.Patches
         {
             try
             {
-                if (TestShield.CruiserInvuln) return;
+                if (TestShield.CruiserInvuln && !TournamentGate.Active) return;
                 // The DESTROYED event must be added before OnIncident runs, because Analyze
                 // detects destruction by an event text starting with "DESTROYED".
                 BlackBoxRecorder.AddEvent("DESTROYED — the cruiser is gone");
