@@ -66,8 +66,10 @@ internal static class HitchDetector
         // average (16.7 ms), 80 ms is the binding limit; at a 40 ms average the limit becomes 120
         // ms.
         var isHitch = dt > AbsoluteThreshold && dt > _avgDt * RelativeFactor;
-        if (!isHitch)
-            _avgDt = Mathf.Lerp(_avgDt, dt, 0.05f); // trailing average excludes hitch frames
+        // Hitch frames feed the trailing average too, so a lasting drop in frame rate becomes the
+        // new normal instead of a hitch on every frame. The event shows the average it was judged by.
+        var judgedAvgDt = _avgDt;
+        _avgDt = Mathf.Lerp(_avgDt, dt, 0.05f);
         // The average keeps updating while the mod is disabled, so it is already settled when
         // logging is turned back on.
         if (!isHitch || !ModConfig.Enabled.Value) return;
@@ -87,7 +89,7 @@ internal static class HitchDetector
         }
         // connectedPlayersAmount is taken as excluding the local player, so one is added back.
         var players = StartOfRound.Instance != null ? StartOfRound.Instance.connectedPlayersAmount + 1 : 1;
-        BlackBoxRecorder.AddEvent($"HITCH {dt * 1000f:0}ms (avg {_avgDt * 1000f:0.0}ms) — {ctx}, players={players}");
+        BlackBoxRecorder.AddEvent($"HITCH {dt * 1000f:0}ms (avg {judgedAvgDt * 1000f:0.0}ms) — {ctx}, players={players}");
     }
 
     private static void RefreshContext()
