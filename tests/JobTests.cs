@@ -154,7 +154,8 @@ public class JobTests : PluginTest
         Assert.DoesNotContain("⬛ Incident", early);
         var bob = World.Round.allPlayerScripts[1];
         World.Cruiser.currentPassenger = bob;
-        Play(8f);
+        World.Cruiser.currentDriver = null;
+        Assert.DoesNotContain("DEATH (just exited): Ada", Play(8f));
         World.Cruiser.currentPassenger = null;
         Play(1f);
         bob.KillPlayer(CauseOfDeath.Crushing);
@@ -181,6 +182,7 @@ public class JobTests : PluginTest
     public void J11_Jump_summary_totals_the_csv_and_gives_a_turbo_verdict_from_5_turbo_jumps()
     {
         Chat("/bb on");
+        World.Local.playerUsername = "Ada, Jr.";
         World.Cruiser.currentDriver = World.Local;
         for (var i = 0; i < 6; i++)
         {
@@ -205,7 +207,7 @@ public class JobTests : PluginTest
     public void J13_Slow_frames_become_HITCH_events_with_their_context()
     {
         Chat("/bb on");
-        Play(2.5f);
+        Play(3f);
         Engine.Step(0.07f);
         Assert.DoesNotContain("HITCH", Said());
         Engine.Step(0.2f);
