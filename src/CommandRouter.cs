@@ -42,11 +42,11 @@ namespace SimpleBlackBox
         {
             try
             {
-                var rat = StartOfRound.Instance;
+                var round = StartOfRound.Instance;
                 var me = GameNetworkManager.Instance?.localPlayerController;
-                // The cast to UnityEngine.Object uses Unity's null check, which also treats a
-                // destroyed controller as null.
-                if (rat?.allPlayerScripts == null || (UnityEngine.Object)me == null)
+                // The comparison uses Unity's null check, which also treats a destroyed controller
+                // as null.
+                if (round?.allPlayerScripts == null || me == null)
                 {
                     ChatUtil.Send("No lobby.");
                     return;
@@ -56,7 +56,7 @@ namespace SimpleBlackBox
                 // becomes "bigal", which matches a username "BIG ALICE" ("bigalice").
                 string needle = name.Replace(" ", string.Empty).ToLowerInvariant();
                 var matches = new List<GameNetcodeStuff.PlayerControllerB>();
-                foreach (var p in rat.allPlayerScripts)
+                foreach (var p in round.allPlayerScripts)
                 {
                     // Slots that are not player-controlled are skipped, so empty lobby slots never
                     // match.
@@ -181,25 +181,25 @@ namespace SimpleBlackBox
                                 //   /bb god              → status
                                 //   /bb god on|off        → applies to the local player
                                 //   /bb god <name…> on|off → resolves a player by name
-                                string sub1 = parts.Length >= 3 ? parts[2].ToLowerInvariant() : "";
+                                string firstArg = parts.Length >= 3 ? parts[2].ToLowerInvariant() : "";
                                 // lastArg is read only when there are at least four tokens. This
                                 // keeps "/bb god on" on the local-player path below.
-                                string? lastArg = parts.Length >= 4 ? parts[parts.Length - 1].ToLowerInvariant() : (string?)null;
+                                string? lastArg = parts.Length >= 4 ? parts[parts.Length - 1].ToLowerInvariant() : null;
 
                                 // "god" alone, or "god" followed by "on"/"off" (no name).
-                                if (sub1 == "on")
+                                if (firstArg == "on")
                                 {
                                     TestShield.GodMode = true;
                                     ChatUtil.Send("🛡 God mode ON for you (session only — resets on restart).");
                                     break;
                                 }
-                                if (sub1 == "off")
+                                if (firstArg == "off")
                                 {
                                     TestShield.GodMode = false;
                                     ChatUtil.Send("God mode OFF.");
                                     break;
                                 }
-                                if (sub1 == "")
+                                if (firstArg == "")
                                 {
                                     ChatUtil.Send($"God mode is {(TestShield.GodMode ? "ON" : "off")}. Usage: /bb god on|off  (or /bb god <name> on|off)");
                                     break;
