@@ -198,8 +198,7 @@ namespace SimpleBlackBox.Features
             var netObj = vehicle.GetComponent<NetworkObject>();
             if (netObj != null && !netObj.IsOwnedByServer)
             {
-                // Client id 0 is the server in Netcode for GameObjects.
-                netObj.ChangeOwnership(0ul);
+                netObj.ChangeOwnership(NetworkManager.ServerClientId);
                 Plugin.Logger?.LogInfo("[Recall] reclaimed cruiser ownership from a client before teleport.");
             }
 
