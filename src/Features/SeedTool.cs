@@ -287,7 +287,7 @@ namespace SimpleBlackBox.Features
         }
 
         // Every match, with everything that was predicted for it, appended to seeds.txt.
-        private static void WriteSeedFile(SelectableLevel level, System.Collections.Generic.List<(int, int, int, int, string, bool, float)> hits,
+        private static void WriteSeedFile(SelectableLevel level, System.Collections.Generic.List<(int seed, int interior, int scrap, int single, string rush, bool fog, float meteors)> hits,
                                           int tried, int from, string interiorName)
         {
             try
@@ -301,9 +301,9 @@ namespace SimpleBlackBox.Features
                 sb.AppendLine("# " + hits.Count + " match(es) in " + tried.ToString("N0") + " seeds from " + from);
                 sb.AppendLine("# seed\tinterior\tscrap\tsingle-item\tinfestation\tfog\tmeteors");
                 foreach (var h in hits)
-                    sb.AppendLine(h.Item1 + "\t" + h.Item2 + "\t" + h.Item3 + "\t" +
-                                  (h.Item4 >= 0 ? ScrapName(level, h.Item4) : "-") + "\t" + (h.Item5 ?? "-") + "\t" +
-                                  (h.Item6 ? "fog" : "-") + "\t" + (h.Item7 >= 0 ? DayTime(h.Item7) : "-"));
+                    sb.AppendLine(h.seed + "\t" + h.interior + "\t" + h.scrap + "\t" +
+                                  (h.single >= 0 ? ScrapName(level, h.single) : "-") + "\t" + (h.rush ?? "-") + "\t" +
+                                  (h.fog ? "fog" : "-") + "\t" + (h.meteors >= 0 ? DayTime(h.meteors) : "-"));
                 // Appends a block ending in a blank line. Earlier scans are kept.
                 System.IO.File.AppendAllText(path, sb.ToString() + Environment.NewLine);
                 Plugin.Logger.LogInfo("[SeedTool] " + hits.Count + " match(es) -> " + path);
@@ -322,7 +322,7 @@ namespace SimpleBlackBox.Features
             int wantScrap, bool singleOnly, string singleItem, bool infestOnly, string infestKind,
             bool fogOnly, bool meteorOnly)
         {
-            var hits = new System.Collections.Generic.List<(int, int, int, int, string, bool, float)>();
+            var hits = new System.Collections.Generic.List<(int seed, int interior, int scrap, int single, string rush, bool fog, float meteors)>();
             int tried = 0, nextReport = 1_000_000;
             var slice = new System.Diagnostics.Stopwatch();
             slice.Start();
@@ -414,7 +414,7 @@ namespace SimpleBlackBox.Features
             }
         }
 
-        private static void Report(SelectableLevel level, System.Collections.Generic.List<(int, int, int, int, string, bool, float)> hits,
+        private static void Report(SelectableLevel level, System.Collections.Generic.List<(int seed, int interior, int scrap, int single, string rush, bool fog, float meteors)> hits,
                                    int tried, int from, int want, int totalWeight, int wantWeight, string interiorName, int showMost)
         {
             // Each report replaces the last one, so the terminal only shows the latest scan.
@@ -423,9 +423,9 @@ namespace SimpleBlackBox.Features
             ShowOrSay(level.PlanetName + " · " + interiorName + " (" + chance + " of seeds) · scrap range " + level.minScrap + "-" + (level.maxScrap - 1));
             if (hits.Count == 0) { ShowOrSay("No match in " + tried.ToString("N0") + " seeds tried from " + from + "."); return; }
             // Interior letter only when scanning for any interior.
-            var strings = hits.Select(h => h.Item1 + ":" + h.Item3 +
-                (h.Item4 >= 0 ? "*" : "") + (h.Item5 != null ? "!" : "") + (h.Item6 ? "~" : "") +
-                (h.Item7 >= 0 ? "^" : "") + (want == AnyInterior ? InteriorLetter(h.Item2) : "")).ToList();
+            var strings = hits.Select(h => h.seed + ":" + h.scrap +
+                (h.single >= 0 ? "*" : "") + (h.rush != null ? "!" : "") + (h.fog ? "~" : "") +
+                (h.meteors >= 0 ? "^" : "") + (want == AnyInterior ? InteriorLetter(h.interior) : "")).ToList();
             ShowOrSay("seed:scrap  * single-item  ! infestation  ~ fog  ^ meteors");
             // Matches past showMost go only to seeds.txt and the log.
             if (strings.Count > showMost)
@@ -447,18 +447,18 @@ namespace SimpleBlackBox.Features
             PushToTerminal();
 
             // Spell out the first few single-item / infestation / meteor hits.
-            foreach (var h in hits.Where(h => h.Item4 >= 0 || h.Item5 != null || h.Item7 >= 0f).Take(10))
+            foreach (var h in hits.Where(h => h.single >= 0 || h.rush != null || h.meteors >= 0f).Take(10))
             {
                 var parts = new System.Collections.Generic.List<string>();
-                if (h.Item4 >= 0) parts.Add("all " + ScrapName(level, h.Item4));
-                if (h.Item5 != null) parts.Add(h.Item5 + " infestation");
-                if (h.Item7 >= 0f) parts.Add("meteors " + DayTime(h.Item7));
-                ShowOrSay(h.Item1 + ": " + string.Join(", ", parts));
+                if (h.single >= 0) parts.Add("all " + ScrapName(level, h.single));
+                if (h.rush != null) parts.Add(h.rush + " infestation");
+                if (h.meteors >= 0f) parts.Add("meteors " + DayTime(h.meteors));
+                ShowOrSay(h.seed + ": " + string.Join(", ", parts));
             }
             ShowOrSay("Next: seed <number>, route to " + Short(level.PlanetName) + ", land to count hives.");
             Plugin.Logger.LogInfo("[SeedTool] scan " + level.PlanetName + " " + interiorName + " from " + from + ": " +
-                                  string.Join(",", hits.Select(h => h.Item1 + ":" + h.Item3 + ":" + h.Item4 + ":" +
-                                                                    h.Item5 + ":" + h.Item6 + ":" + h.Item7.ToString("0.00"))));
+                                  string.Join(",", hits.Select(h => h.seed + ":" + h.scrap + ":" + h.single + ":" +
+                                                                    h.rush + ":" + h.fog + ":" + h.meteors.ToString("0.00"))));
         }
 
         // Scrap count (the mineshaft adds 6) and the single item, if any, a seed rolls.
