@@ -12,7 +12,7 @@ namespace SimpleBlackBox.Features
     /// <summary>
     /// Baby's first data point: every cruiser JUMP (or ramp drop) that lands — launch point, speed,
     /// airtime, how high it actually went, how it landed (upright / rolled / destroyed), HP lost,
-    /// gear, and whether the turbo was pressed right at liftoff. Appends to Blackbox/jumps.csv.
+    /// gear, and whether the turbo was pressed right at liftoff. Appends to SimpleBlackBox/jumps.csv.
     /// Per-frame driven (no slow polls): detects liftoff from the vehicle going airborne while
     /// someone drives it, then waits for a wheel to touch down again.
     /// </summary>
